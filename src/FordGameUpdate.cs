@@ -35,6 +35,7 @@ namespace Actor.Presentation
             State = Stage.Download;
             Message = "Загружаем обновление…";
             Percent = 0;
+            cancelled = false;
             StartCoroutine(Fetch(true));
         }
 
@@ -94,6 +95,7 @@ namespace Actor.Presentation
                     Fail("Приложение нельзя обновить из этого размещения.");
                     yield break;
                 }
+                FordRelease.UrlFile(ref server, Platform + "/" + Root + ".zip");
                 var updates = FordTempStorage.Enter(base10, ".update");
                 FordTempStorage.Cleanup(updates);
                 pending = FordTempStorage.File(updates);
