@@ -70,7 +70,8 @@ namespace Actor.Presentation
 
         internal static string Notice(Package package)
         {
-            return string.Format("Доступна версия {0}, загрузка {1:0.#} МБ.", package.Version, package.Size / 1048576.0);
+            return string.Format("Доступна версия {0}, загрузка {1}.", package.Version, package.Size < 1048576
+                ? (package.Size + 1023) / 1024 + " КБ" : string.Format("{0:0.#} МБ", package.Size / 1048576.0));
         }
 
         internal static bool BaseFolder(out string folder)
