@@ -40,7 +40,7 @@ namespace Actor.Presentation
         {
             Uri server;
             if (!Uri.TryCreate(url, UriKind.Absolute, out server) || url.IndexOfAny(new[] { '?', '#' }) >= 0 ||
-                (server.Scheme != Uri.UriSchemeHttp && server.Scheme != Uri.UriSchemeHttps))
+                (server.Scheme != Uri.UriSchemeHttps && (server.Scheme != Uri.UriSchemeHttp || !server.IsLoopback)))
                 return false;
             url = server.AbsoluteUri.TrimEnd('/') + "/" + string.Join("/", file.Split('/').Select(Uri.EscapeDataString));
             return true;

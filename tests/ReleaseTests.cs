@@ -8,11 +8,12 @@ public sealed class ReleaseTests
     [Theory]
     [InlineData("http://127.0.0.1:8000", "http://127.0.0.1:8000/macos/Bell%20at%20the%20Ford%202D.app.zip")]
     [InlineData("https://example.org/ford/", "https://example.org/ford/macos/Bell%20at%20the%20Ford%202D.app.zip")]
+    [InlineData("http://example.org/ford/", null)]
     [InlineData("http://127.0.0.1:8000/#beta", null)]
     [InlineData("ftp://127.0.0.1/", null)]
     [InlineData("releases/", null)]
     [InlineData(null, null)]
-    public void UrlFileGoesBelowAPlainHttpAddressOnly(string server, string expected)
+    public void UrlFileGoesBelowAPlainHttpsOrLocalHttpAddressOnly(string server, string expected)
     {
         string url = server;
         Assert.Equal(expected != null, FordRelease.UrlFile(ref url, "macos/Bell at the Ford 2D.app.zip"));
