@@ -89,14 +89,14 @@ namespace Actor.Presentation
                     yield break;
                 }
 
-                string base10;
-                if (!FordRelease.BaseFolder(out base10))
+                string baseFolder;
+                if (!FordRelease.BaseFolder(out baseFolder))
                 {
                     Fail("Приложение нельзя обновить из этого размещения.");
                     yield break;
                 }
                 FordRelease.UrlFile(ref server, Platform + "/" + Root + ".zip");
-                var updates = FordTempStorage.Enter(base10, ".update");
+                var updates = FordTempStorage.Enter(baseFolder, ".update");
                 FordTempStorage.Cleanup(updates);
                 pending = FordTempStorage.File(updates);
                 string verifiedFile = FordTempStorage.File(updates, "verified.zip");
