@@ -73,7 +73,7 @@ namespace Actor.Presentation
                             (request.responseCode == 404 ? "сервер не опубликовал этот таргет" : request.error));
                         yield break;
                     }
-                    try { package = FordRelease.ReadPackage(request.downloadHandler.text, "Bell at the Ford 2D.app.zip"); }
+                    try { package = FordRelease.ReadPackage(request.downloadHandler.text, Root + ".zip"); }
                     catch (Exception caught) { Fail(caught.Message); yield break; }
                 }
                 if (!FordRelease.IsOffered(package))
