@@ -100,8 +100,7 @@ namespace Actor.Presentation
                 FordTempStorage.Cleanup(updates);
                 pending = FordTempStorage.File(updates);
                 string verifiedFile = FordTempStorage.File(updates, "verified.zip");
-                var stream = new FileStream(pending, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
-                using (stream)
+                using (var stream = new FileStream(pending, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                 using (request = new UnityWebRequest(server, UnityWebRequest.kHttpVerbGET,
                     new LimitedDownload(stream, package.Size), null))
                 {

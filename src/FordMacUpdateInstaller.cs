@@ -17,7 +17,7 @@ namespace Actor.Presentation
         {
             uint capacity = 0;
             ExecutablePath(null, ref capacity);
-            var buffer = new byte[(int)capacity];
+            var buffer = new byte[capacity];
             if (capacity == 0 || ExecutablePath(buffer, ref capacity) != 0)
                 throw new IOException("Не удалось определить путь к приложению.");
             int length = Array.IndexOf(buffer, (byte)0);

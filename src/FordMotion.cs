@@ -198,7 +198,7 @@ namespace Actor.Presentation
                     var previous = samples[(head + samples.Length - i) % samples.Length];
                     if (previous.tick <= tick)
                     {
-                        double weight = (tick - previous.tick) / (double)(result.tick - previous.tick);
+                        double weight = (tick - previous.tick) / (result.tick - previous.tick);
                         if (weight <= 1)
                             result.at = Vector2.Lerp(previous.at, result.at, (float)weight);
                         else if (result.moving && i == 1)
