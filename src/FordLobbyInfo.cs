@@ -1,9 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using Actor;
-using UnityEngine;
-using UnityEngine.Networking;
 
 namespace Actor.Presentation
 {
